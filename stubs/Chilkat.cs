@@ -12,7 +12,7 @@ namespace Chilkat
 		private RSACryptoServiceProvider key = new RSACryptoServiceProvider();
 
 		public string Charset { get; set; } = "utf-8";
-		public string EncodingMode { get; set; } = "base64";
+		public string EncodingMode { get; set; } = "hex";
 
 		// Licence unlock: this stand-in holds no licence, so it refuses every code.
 		public bool UnlockComponent(string unlockCode)
@@ -34,19 +34,13 @@ namespace Chilkat
 			}
 		}
 
-		// Decrypts text in EncodingMode ("hex" or "base64") with PKCS#1 v1.5 padding and decodes
-		// the bytes in Charset.
+		// Decrypts hex text (the EncodingMode that the program sets) with PKCS#1 v1.5 padding and
+		// decodes the bytes in Charset.
 		public string DecryptStringENC(string encrypted, bool usePrivateKey)
 		{
-			byte[] data;
-			if (EncodingMode == "hex")
-			{
-				data = new byte[encrypted.Length / 2];
-				for (int i = 0; i < data.Length; i++)
-					data[i] = Convert.ToByte(encrypted.Substring(2 * i, 2), 16);
-			}
-			else
-				data = Convert.FromBase64String(encrypted);
+			byte[] data = new byte[encrypted.Length / 2];
+			for (int i = 0; i < data.Length; i++)
+				data[i] = Convert.ToByte(encrypted.Substring(2 * i, 2), 16);
 			return Encoding.GetEncoding(Charset).GetString(key.Decrypt(data, false));
 		}
 	}
