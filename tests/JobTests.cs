@@ -59,9 +59,9 @@ public class JobTests : IDisposable
 		Directory.Delete(dir, true);
 	}
 
-	string WinPath(string name) => Path.Combine(dir, name).Replace('/', '\\');
-
 	string Local(string name) => Path.Combine(dir, name);
+
+	string WinPath(string name) => Local(name).Replace('/', '\\');
 
 	static string Job(int var1, string command1, string command2) =>
 		$"<generalParams><var1>{var1}</var1><command1>{command1}</command1><command2>{command2}</command2></generalParams>";
