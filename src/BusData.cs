@@ -93,10 +93,12 @@ namespace ExchangeSDK.Snippets.CSharp
 				sr.Dispose();
 				// Only an exact, case-sensitive match of the uppercase UTF-8 declaration is
 				// replaced; the replacement also opens a busData root with the xsi and xsd
-				// namespaces.
+				// namespaces. A file written by write already has its root and is left as is.
+				bool ouvert = textToDeserialize.Contains("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
 				textToDeserialize = textToDeserialize.Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?>", "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + "<busData xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
 				// Closes the busData root opened above, right after the stations element.
-				textToDeserialize = textToDeserialize.Replace("</stations>", "</stations></busData>");
+				if (ouvert)
+					textToDeserialize = textToDeserialize.Replace("</stations>", "</stations></busData>");
 				itemDefaultData = new BusData();
 				XmlSerializer xserializer = new XmlSerializer(GetType());
 				MemoryStream memoryStream = new MemoryStream(StringToUTF8ByteArray(textToDeserialize));

@@ -616,13 +616,13 @@ namespace ExchangeSDK.Snippets.CSharp
                                 File.Move(destTemp, finalFile);
                                 ZALVAVIO.AjouteDebug("move " + destTemp + " to " + finalFile);
                                 move1 = true;
+                                // finalFilename takes the extended name only once that move
+                                // succeeded; otherwise the fallback below leaves it at destFile.
+                                ZALVAVIO.finalFilename = finalFile;
                             }
                             catch
                             {
                             }
-                            // finalFilename takes the extended name even if that move failed. The
-                            // fallback move below then leaves the file at destFile instead.
-                            ZALVAVIO.finalFilename = finalFile;
                         }
                     }
                 }
@@ -637,6 +637,8 @@ namespace ExchangeSDK.Snippets.CSharp
                     }
                     catch
                     {
+                        // The file stays in temp, so no answer is written.
+                        ZALVAVIO.finalFilename = "";
                     }
                 }
             }
@@ -892,8 +894,10 @@ namespace ExchangeSDK.Snippets.CSharp
                             if (finalFilename!="")
                             {
                                 // Every ".xml" in the path is replaced, so "jobs\a.xml" gives
-                                // "jobs\a_answer.xml".
+                                // "jobs\a_answer.xml"; a path without ".xml" gets "_answer.xml" added.
                                 string SerialNB_Filename = configFile.Replace(".xml", "_answer.xml");
+                                if (SerialNB_Filename == configFile)
+                                    SerialNB_Filename += "_answer.xml";
                                 ZALVAVIO.AjouteDebug("write ext=" + finalExt + " to " + SerialNB_Filename);
                                 ZALVAVIO.AjouteDebug("write finalFilename=" + finalFilename + " to " + SerialNB_Filename);
                                 // command2 carries the detected extension ("" when destFile had
@@ -1074,7 +1078,8 @@ namespace ExchangeSDK.Snippets.CSharp
             while (true)
             {
                 int position = toSearch.IndexOf(">\r\nhttp");
-                if (position != -1)
+                int positionHttp = toSearch.IndexOf(">http");
+                if (position != -1 && (positionHttp == -1 || position < positionHttp))
                 {
                     //on prend tout jusqu'à la position 
                     replace += toSearch.Substring(0, position + 1);
@@ -1091,10 +1096,12 @@ namespace ExchangeSDK.Snippets.CSharp
                         {
                             replace += url.Substring(0, position + 1);
                             url = url.Substring(position + 1);
-                            url = HttpUtility.UrlEncode(url, Encoding.UTF8);
+                            url = HttpUtility.UrlEncode(url, Encoding.UTF8).Replace("+", "%20");
                             AjouteDebug("url=" + url);
                             replace += url;
                         }
+                        else
+                            replace += url;
                     }
                 }
                 else
@@ -1117,10 +1124,12 @@ namespace ExchangeSDK.Snippets.CSharp
                         {
                             replace += url.Substring(0, position + 1);
                             url = url.Substring(position + 1);
-                            url = HttpUtility.UrlEncode(url, Encoding.UTF8);
+                            url = HttpUtility.UrlEncode(url, Encoding.UTF8).Replace("+", "%20");
                             AjouteDebug("url=" + url);
                             replace += url;
                         }
+                        else
+                            replace += url;
                     }
                 }
             }

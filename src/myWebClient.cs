@@ -51,8 +51,8 @@ namespace ExchangeSDK.Snippets.CSharp
 			DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(DownloadCompletedCallback);
 		}
 		/// <summary>
-		/// Raised only for DownloadFileAsync. The if/else below always runs last, so status ends as
-		/// 3 when Error is set and 1 otherwise.
+		/// Raised only for DownloadFileAsync. status ends as 2 when cancelled, 3 when Error is set
+		/// and 1 otherwise.
 		/// </summary>
 		private void DownloadCompletedCallback(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
 		{
@@ -61,7 +61,7 @@ namespace ExchangeSDK.Snippets.CSharp
 			{
 				status = 2;
 			}
-			if (e.Error != null)
+			else if (e.Error != null)
 			{
 				status = 3;
 

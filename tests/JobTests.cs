@@ -129,6 +129,13 @@ public class JobTests : IDisposable
 		Assert.Equal(new[] { "4 min", "1", "0" }, Fields(0));
 		Assert.Equal(new[] { "7 min", "0", "0" }, Fields(1));
 		Assert.Equal(new[] { "", "0", "3" }, Fields(2));
+
+		// A file in the form BusData.write gives: lowercase declaration, busData root already there.
+		served["/bus.xml"] = ("text/xml", Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<busData>"
+			+ "<stations><station><displayTime>6 min</displayTime></station></stations></busData>"));
+		Run(Job(1, url + "bus.xml", WinPath("bus.xml")));
+		doc.Load(Local("bus_resp.xml"));
+		Assert.Equal("6 min", doc.SelectSingleNode("/TVTBusData/TVTStations/TVTStation/time").InnerText);
 	}
 
 	[Fact]
@@ -161,9 +168,9 @@ public class JobTests : IDisposable
 	[Fact]
 	public void UrlEncoding_EncodesOnlyTheLastSegment()
 	{
-		File.WriteAllText(Local("links.xml"), "<r><img>http://h.example/dir/été photo.jpg</img></r>");
+		File.WriteAllText(Local("links.xml"), "<r><img>http://h.example/dir/été photo.jpg</img><b>\r\nhttp://h/x y.png</b></r>");
 		Run(Job(4, WinPath("links.xml"), WinPath("out.xml")));
-		Assert.Equal("<r><img>http://h.example/dir/%c3%a9t%c3%a9+photo.jpg</img></r>", File.ReadAllText(Local("out.xml")));
+		Assert.Equal("<r><img>http://h.example/dir/%c3%a9t%c3%a9%20photo.jpg</img><b>http://h/x%20y.png</b></r>", File.ReadAllText(Local("out.xml")));
 	}
 
 	[Fact]
