@@ -1106,7 +1106,7 @@ namespace ExchangeSDK.Snippets.CSharp
                 }
                 else
                 {
-                    position = toSearch.IndexOf(">http");
+                    position = positionHttp;
                     if (position == -1)
                         break;
                     //on prend tout jusqu'à la position 
