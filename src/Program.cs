@@ -180,14 +180,14 @@ namespace ExchangeSDK.Snippets.CSharp
                     // The last '.' counts as an extension only if it falls within the final four
                     // characters. "bus.xml" becomes "bus_resp.xml" in the same folder, but
                     // "feed.json" becomes "feed.json_resp.xml".
-                    int z = configFile.Length;
-                    int secure_len = configFile.LastIndexOf('.');
-                    if (secure_len != -1 && secure_len > z - 5)
+                    int length = configFile.Length;
+                    int lastDot = configFile.LastIndexOf('.');
+                    if (lastDot != -1 && lastDot > length - 5)
                     {
-                        string szDir1 = Path.GetDirectoryName(configFile);
+                        string dir = Path.GetDirectoryName(configFile);
                         string filename_with_no_path = Path.GetFileNameWithoutExtension(configFile);
                         string ext = Path.GetExtension(configFile);
-                        configFile = szDir1 + "\\" + filename_with_no_path + "_resp" + ext;
+                        configFile = dir + "\\" + filename_with_no_path + "_resp" + ext;
                         ZALVAVIO.AjouteDebug("dest filename=" + configFile);
                     }
                     else
@@ -485,7 +485,7 @@ namespace ExchangeSDK.Snippets.CSharp
         public static void chercheFile1(string url, string destFile)
         {
             myWebClient1 webClient = null;
-            string ext1 = "";
+            string contentType = "";
             ZALVAVIO.AjouteDebug("chercheFile1 from " + url + " to " + destFile + ":");
             ZALVAVIO.creeTousDirectory(destFile);
             string destTemp = "";
@@ -514,24 +514,24 @@ namespace ExchangeSDK.Snippets.CSharp
             try
             {
                 webClient = new myWebClient1();
-                string ptt = ZALVAVIO.tvtoolsDir + "\\prive\\proxy.xml";
-                ZALVAVIO.AjouteDebug("proxy filename: " + ptt);
+                string proxyFile = ZALVAVIO.tvtoolsDir + "\\prive\\proxy.xml";
+                ZALVAVIO.AjouteDebug("proxy filename: " + proxyFile);
                 // Without the file, the system proxy is used. If the file exists but does not
                 // load, the client's proxy is left as constructed.
-                if (File.Exists(ptt))
+                if (File.Exists(proxyFile))
                 {
                     ZALVAVIO.AjouteDebug("proxy file exist");
-                    proxyTVTools ptt1 = new proxyTVTools();
-                    ptt1 = ptt1.load(ptt);
-                    if (ptt1 != null)
+                    proxyTVTools proxy = new proxyTVTools();
+                    proxy = proxy.load(proxyFile);
+                    if (proxy != null)
                     {
-                        ZALVAVIO.AjouteDebug("utilise proxy: " + ptt1.proxyURL);
-                        WebProxy myProxy = new WebProxy(ptt1.proxyURL, ptt1.proxyPort);
+                        ZALVAVIO.AjouteDebug("utilise proxy: " + proxy.proxyURL);
+                        WebProxy myProxy = new WebProxy(proxy.proxyURL, proxy.proxyPort);
                         // Proxy credentials are set only when both user and password are
                         // non-empty.
-                        if (ptt1.user != "" && ptt1.password != "")
+                        if (proxy.user != "" && proxy.password != "")
                         {
-                            ICredentials credentials = new NetworkCredential(ptt1.user, ptt1.password);
+                            ICredentials credentials = new NetworkCredential(proxy.user, proxy.password);
                             myProxy.UseDefaultCredentials = false;
                             myProxy.Credentials = credentials;
                         }
@@ -560,8 +560,8 @@ namespace ExchangeSDK.Snippets.CSharp
                             ZALVAVIO.AjouteDebug("Content-Type found");
                             if(all!=null && all.Length>0)
                             {
-                                ext1 = all[0];
-                                ZALVAVIO.AjouteDebug("ext=" + ext1);
+                                contentType = all[0];
+                                ZALVAVIO.AjouteDebug("ext=" + contentType);
                             }
                         }
                     }
@@ -587,20 +587,20 @@ namespace ExchangeSDK.Snippets.CSharp
                 {
                 }
                 ZALVAVIO.AjouteDebug("extFile=" + extFile);
-                bool move1 = false;
+                bool moved = false;
                 // The Content-Type subtype becomes the extension only when destFile has none.
                 // "image/png" gives "png", and "text/xml; charset=utf-8" gives "xml", so
                 // "C:\out\pic" is saved as "C:\out\pic.png". finalExt otherwise stays "".
                 if (extFile == null || extFile == "" )
                 {
                     ZALVAVIO.AjouteDebug("extFileP1");
-                    if (ext1 != "")
+                    if (contentType != "")
                     {
                         ZALVAVIO.AjouteDebug("extFileP2");
-                        int position = ext1.IndexOf('/');
+                        int position = contentType.IndexOf('/');
                         if (position != -1)
                         {
-                            ZALVAVIO.finalExt = ext1.Substring(position+ 1);
+                            ZALVAVIO.finalExt = contentType.Substring(position+ 1);
                             ZALVAVIO.AjouteDebug("finalExt1:" + finalExt);
                             position = ZALVAVIO.finalExt.IndexOf(';');
                             if (position != -1)
@@ -615,7 +615,7 @@ namespace ExchangeSDK.Snippets.CSharp
                                 File.Delete(finalFile);
                                 File.Move(destTemp, finalFile);
                                 ZALVAVIO.AjouteDebug("move " + destTemp + " to " + finalFile);
-                                move1 = true;
+                                moved = true;
                                 // finalFilename takes the extended name only once that move
                                 // succeeded; otherwise the fallback below leaves it at destFile.
                                 ZALVAVIO.finalFilename = finalFile;
@@ -626,14 +626,14 @@ namespace ExchangeSDK.Snippets.CSharp
                         }
                     }
                 }
-                if (move1 == false)
+                if (moved == false)
                 {
                     try
                     {
                         File.Delete(destFile);
                         File.Move(destTemp, destFile);
                         ZALVAVIO.AjouteDebug("move " + destTemp + " to " + destFile);
-                        move1 = true;
+                        moved = true;
                     }
                     catch
                     {
@@ -712,9 +712,9 @@ namespace ExchangeSDK.Snippets.CSharp
                 {
                     dir = dir + "\\" + file.Substring(0, i);
                     file = file.Substring(i + 1);
-                    String retour3 = TVTCreateDirectory(dir);
-                    if (retour3 != null)
-                        return retour3;
+                    String retour = TVTCreateDirectory(dir);
+                    if (retour != null)
+                        return retour;
                     i = file.IndexOf('\\');
                 }
             }
@@ -895,16 +895,16 @@ namespace ExchangeSDK.Snippets.CSharp
                             {
                                 // Every ".xml" in the path is replaced, so "jobs\a.xml" gives
                                 // "jobs\a_answer.xml"; a path without ".xml" gets "_answer.xml" added.
-                                string SerialNB_Filename = configFile.Replace(".xml", "_answer.xml");
-                                if (SerialNB_Filename == configFile)
-                                    SerialNB_Filename += "_answer.xml";
-                                ZALVAVIO.AjouteDebug("write ext=" + finalExt + " to " + SerialNB_Filename);
-                                ZALVAVIO.AjouteDebug("write finalFilename=" + finalFilename + " to " + SerialNB_Filename);
+                                string answerFilename = configFile.Replace(".xml", "_answer.xml");
+                                if (answerFilename == configFile)
+                                    answerFilename += "_answer.xml";
+                                ZALVAVIO.AjouteDebug("write ext=" + finalExt + " to " + answerFilename);
+                                ZALVAVIO.AjouteDebug("write finalFilename=" + finalFilename + " to " + answerFilename);
                                 // command2 carries the detected extension ("" when destFile had
                                 // one), and command3 carries the final path.
                                 gp1.command2 = finalExt;
                                 gp1.command3 = finalFilename;
-                                gp1.write(SerialNB_Filename);
+                                gp1.write(answerFilename);
                             }
                             break;
 
@@ -1171,8 +1171,8 @@ namespace ExchangeSDK.Snippets.CSharp
 
         public static bool isFileExist(string filename)
         {
-            FileInfo d12 = new FileInfo(filename);
-            if (d12.Exists == false)
+            FileInfo fileInfo = new FileInfo(filename);
+            if (fileInfo.Exists == false)
                 return false;
             else
                 return true;

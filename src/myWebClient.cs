@@ -89,8 +89,8 @@ namespace ExchangeSDK.Snippets.CSharp
 		public static bool isFileExist(string filename)
 		{
 
-			FileInfo fff = new FileInfo(filename);
-			if (fff.Exists == false) return false;
+			FileInfo fileInfo = new FileInfo(filename);
+			if (fileInfo.Exists == false) return false;
 			return true;
 
 		}
