@@ -60,7 +60,7 @@ namespace ExchangeSDK.Snippets.CSharp
 				XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, Encoding.UTF8);
 				xmlTextWriter.Formatting = Formatting.Indented;
 				xs.Serialize(xmlTextWriter, pObject);
-				XmlizedString = UTF8ByteArrayToString(((MemoryStream)xmlTextWriter.BaseStream).ToArray());
+				XmlizedString = UTF8ByteArrayToString(memoryStream.ToArray());
 			}
 			catch (Exception e)
 			{

@@ -74,7 +74,7 @@ namespace ExchangeSDK.Snippets.CSharp
 				XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, Encoding.UTF8);
 				xmlTextWriter.Formatting = Formatting.Indented;
 				xs.Serialize(xmlTextWriter, pObject);
-				XmlizedString = UTF8ByteArrayToString(((MemoryStream)xmlTextWriter.BaseStream).ToArray());
+				XmlizedString = UTF8ByteArrayToString(memoryStream.ToArray());
 				StreamWriter writer = File.CreateText(filename);
 				writer.Write(XmlizedString);
 				writer.Close();

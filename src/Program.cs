@@ -25,7 +25,7 @@ namespace ExchangeSDK.Snippets.CSharp
         static string finalExt = "";
         static string finalFilename = "";
         static string tvtoolsDir = "";
-        static IntPtr myHwnd = (IntPtr)0;
+        static IntPtr myHwnd = IntPtr.Zero;
         public static GeneralParams gp;
         public static GeneralParams gp1;
         public static string serviceUser = "", servicePassword = "";
@@ -230,7 +230,7 @@ namespace ExchangeSDK.Snippets.CSharp
                     {
 
                         cer = X509Certificate.CreateFromCertFile(filename);
-                        certifHash = X509Certificate.CreateFromCertFile(filename).GetCertHashString();
+                        certifHash = cer.GetCertHashString();
                     }
                     else
                     {
@@ -240,7 +240,7 @@ namespace ExchangeSDK.Snippets.CSharp
                         {
 
                             cer = X509Certificate.CreateFromCertFile(filename);
-                            certifHash = X509Certificate.CreateFromCertFile(filename).GetCertHashString();
+                            certifHash = cer.GetCertHashString();
                         }
                         else
                         {
@@ -345,7 +345,7 @@ namespace ExchangeSDK.Snippets.CSharp
                         start = DateTime.Now;
                         // The percentage is posted as lParam to the window from gp1.var2. A zero
                         // handle sends nothing.
-                        if (ZALVAVIO.myHwnd != ((IntPtr)0))
+                        if (ZALVAVIO.myHwnd != IntPtr.Zero)
                             PostMessage(ZALVAVIO.myHwnd, 1140, (IntPtr)63, (IntPtr)nb);
                     }
                     else
@@ -433,10 +433,9 @@ namespace ExchangeSDK.Snippets.CSharp
         public static int nbChar(string chaine, char lettre)
         {
             int retour = 0;
-            string secTemp = chaine;
-            for (int i = 0; i < secTemp.Length; i++)
+            for (int i = 0; i < chaine.Length; i++)
             {
-                if (secTemp[i] == lettre)
+                if (chaine[i] == lettre)
                     retour++;
             }
             return retour;
@@ -773,7 +772,7 @@ namespace ExchangeSDK.Snippets.CSharp
                 XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, Encoding.UTF8);
                 xmlTextWriter.Formatting = System.Xml.Formatting.Indented;
                 xs.Serialize(xmlTextWriter, pObject);
-                XmlizedString = UTF8ByteArrayToString(((System.IO.MemoryStream)xmlTextWriter.BaseStream).ToArray());
+                XmlizedString = UTF8ByteArrayToString(memoryStream.ToArray());
                 // write string to file
                 System.IO.StreamWriter file1 = System.IO.File.CreateText(filename);
                 file1.Write(XmlizedString);

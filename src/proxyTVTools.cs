@@ -78,8 +78,6 @@ namespace ExchangeSDK.Snippets.CSharp
       XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, Encoding.UTF8);
       xmlTextWriter.Formatting = Formatting.Indented;
       xs.Serialize(xmlTextWriter, this);
-      // BaseStream is the same stream created above, so this assignment does not switch streams.
-      memoryStream = (MemoryStream)xmlTextWriter.BaseStream;
       fileToSerialize = UTF8ByteArrayToString(memoryStream.ToArray());
       
       StreamWriter writer = File.CreateText(filename);
